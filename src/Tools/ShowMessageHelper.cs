@@ -1,0 +1,42 @@
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using FluentAvalonia.UI.Controls;
+
+namespace FtpWebdavUtility.Tools;
+
+public class ShowMessageHelper
+{
+    /// <summary>
+    /// Shows a modal dialog with a single OK button, attached to the main window on desktop or the
+    /// top level of the main view in single view mode.
+    /// </summary>
+    public static async Task ShowMessage(string Header = "提示", string Content = "")
+    {
+        var dialog = new TaskDialog
+        {
+            Header = Header,
+            Content = Content,
+            Buttons =
+            {
+                TaskDialogButton.OKButton
+            },
+            FontSize = 15
+        };
+
+        // With neither lifetime, XamlRoot stays unset.
+        var lifetime = Application.Current.ApplicationLifetime;
+        if (lifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            dialog.XamlRoot = desktop.MainWindow;
+        }
+        else if (lifetime is ISingleViewApplicationLifetime singleView)
+        {
+            dialog.XamlRoot = TopLevel.GetTopLevel(singleView.MainView);
+        }
+
+
+        var result = await dialog.ShowAsync(true);
+    }
+}
