@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 using FluentAvalonia.UI.Controls;
 
 namespace FtpWebdavUtility.Tools;
@@ -14,13 +15,20 @@ public class ShowMessageHelper
     /// </summary>
     public static async Task ShowMessage(string Header = "提示", string Content = "")
     {
-        var dialog = new TaskDialog
+        // The dialog belongs to the UI thread; a call from another thread is handed to it.
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => ShowMessage(Header, Content));
+            return;
+        }
+
+        var dialog = new FATaskDialog
         {
             Header = Header,
             Content = Content,
             Buttons =
             {
-                TaskDialogButton.OKButton
+                FATaskDialogButton.OKButton
             },
             FontSize = 15
         };

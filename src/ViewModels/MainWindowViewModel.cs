@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reactive;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Platform.Storage;
 using FluentAvalonia.UI.Controls;
 using FtpWebdavUtility.Common;
 using FtpWebdavUtility.Tools;
 using FtpWebdavUtility.Views;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 
 namespace FtpWebdavUtility.ViewModels;
 
@@ -41,7 +42,7 @@ public class MainWindowViewModel : ViewModelBase
     private Models.MainEntity _main;
     private string _CurrentStatus = String.Empty;
     private Models.AppSettings _appSettings;
-    public ReactiveCommand<string, Unit> MenuCommand { get; }
+    public ReactiveCommand<string, RxVoid> MenuCommand { get; }
     public FACommand AuthenticationDialogCommand { get; }
 
     public List<FAComboBoxItem> IpItems
@@ -457,16 +458,15 @@ public class MainWindowViewModel : ViewModelBase
         var mw = (Application.Current.ApplicationLifetime as
             Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 
-        var dialog = new Avalonia.Controls.OpenFolderDialog
+        var folders = await mw.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "请选择一个文件夹",
-            Directory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop)
-        };
+            SuggestedStartLocation = await mw.StorageProvider.TryGetWellKnownFolderAsync(WellKnownFolder.Desktop)
+        });
 
-        var folderPath = await dialog.ShowAsync(mw);
-        if (folderPath != null)
+        if (folders.Count > 0)
         {
-            Main.FolderPath = folderPath;
+            Main.FolderPath = folders[0].TryGetLocalPath();
         }
     }
 

@@ -1,0 +1,23 @@
+using System;
+using System.Windows.Input;
+
+namespace FtpWebdavUtility.Tools;
+
+/// <summary>
+/// An ICommand that always can run and hands its parameter to the given action.
+/// </summary>
+public class FACommand : ICommand
+{
+    private readonly Action<object> _execute;
+
+    public FACommand(Action<object> execute)
+    {
+        _execute = execute;
+    }
+
+    public event EventHandler CanExecuteChanged { add { } remove { } }
+
+    public bool CanExecute(object parameter) => true;
+
+    public void Execute(object parameter) => _execute(parameter);
+}
