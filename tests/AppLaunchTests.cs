@@ -37,6 +37,7 @@ public class AppLaunchTests
         SettingsManagement.SaveAppSettings(new AppSettings { FolderPath = folder, IpAddress = "127.0.0.1", PortNo = port }, Ui.SettingsFile);
         try
         {
+            Ui.MainWindow();
             var vm = new MainWindowViewModel();
             Assert.Equal(folder, vm.Main.FolderPath);
             Assert.Equal("127.0.0.1", vm.IpItems[vm.CurrentSelectedIndex].Content);

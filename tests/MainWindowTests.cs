@@ -20,7 +20,11 @@ namespace FtpWebdavUtility.Tests;
 
 public class MainWindowTests
 {
-    private static void Run(MainWindowViewModel vm, string menu) => ((ICommand)vm.MenuCommand).Execute(menu);
+    private static void Run(MainWindowViewModel vm, string menu)
+    {
+        Ui.MainWindow();
+        ((ICommand)vm.MenuCommand).Execute(menu);
+    }
 
     [AvaloniaFact]
     public async Task FolderPicker_OpensFromTheDesktop_AndCancelKeepsTheFolder()
