@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -118,6 +120,13 @@ public class MainWindowTests
         vm.Main.PortNo = Ui.FreePort();
         try
         {
+            var taken = new TcpListener(IPAddress.Loopback, vm.Main.PortNo);
+            taken.Start();
+            Run(vm, "Start");
+            Assert.Equal("启动报错|服务启动失败", await Ui.Message());
+            Assert.Equal("停止", vm.CurrentStatus);
+            taken.Stop();
+
             Run(vm, "Start");
             Assert.Equal("启动成功|", await Ui.Message());
             Assert.Equal("正在运行", vm.CurrentStatus);

@@ -69,36 +69,42 @@ namespace FtpWebdavUtility.Common
                 logger.Info("InstallFtpService start!");
 
                 logger.Info("InstallFtpService task run!");
-                // This local collection, provider and host shadow the static fields, so a server
-                // started here is invisible to StopService and GetServiceStatus.
-                var services = new ServiceCollection();
+                // The collection, provider and host go into the static fields, so StopService and
+                // GetServiceStatus see a server started here.
+                services = new ServiceCollection();
                 services.Configure<DotNetFileSystemOptions>(opt => opt
                             .RootPath = ServiceSettings.FolderPath);
 
-                // Registers anonymous authentication and TestMembershipProvider together, whatever
-                // the auth settings say; the port setting is never applied here.
-                services.AddFtpServer(builder => builder
-                            .UseDotNetFileSystem()
-                            .EnableAnonymousAuthentication()
-                            ).AddSingleton<IMembershipProvider, TestMembershipProvider>();
+                // TestMembershipProvider checks user name and password; anonymous authentication
+                // is only enabled when login is not required.
+                services.AddFtpServer(builder =>
+                            {
+                                builder.UseDotNetFileSystem();
+                                if (!ServiceSettings.IsCheckedAuth)
+                                    builder.EnableAnonymousAuthentication();
+                            }).AddSingleton<IMembershipProvider, TestMembershipProvider>();
 
                 services.Configure<FtpServerOptions>(opt => opt
                         .ServerAddress = ServiceSettings.IpAddress
                 );
+                services.Configure<FtpServerOptions>(opt => opt
+                        .Port = ServiceSettings.PortNo);
 
-                // Disposing the provider at the end of the using block also disposes the host it
-                // created, so the server does not outlive this call.
-                using (var serviceProvider = services.BuildServiceProvider())
+                // The provider is kept, not disposed, so the host it owns keeps running.
+                serviceProvider = services.BuildServiceProvider();
+                ftpServerHost = serviceProvider.GetRequiredService<IFtpServerHost>();
+                await ftpServerHost.StartAsync(CancellationToken.None);
+                // A listener that could not bind (e.g. the port is in use) leaves the server not
+                // ready, which is reported as a failed start.
+                if (!serviceProvider.GetRequiredService<IFtpServer>().Ready)
                 {
-                    var ftpServerHost = serviceProvider.GetRequiredService<IFtpServerHost>();
-                    // Blocks on Wait inside an async method; a start failure surfaces as an
-                    // AggregateException whose Message is logged but never returned, so the result
-                    // is always empty.
-                    ftpServerHost.StartAsync(CancellationToken.None).Wait();
+                    throw new Exception("服务启动失败");
                 }
+                _isRunning = true;
             }
             catch (Exception ex)
             {
+                errMsg = ex.Message;
                 logger.Error("InstallFtpService error: " + ex.Message);
             }
             finally
@@ -128,8 +134,9 @@ namespace FtpWebdavUtility.Common
                 logger.Info(strRslt);
 
                 // The argument is single-quoted so spaces or quotes in the install path cannot
-                // split the command.
-                strRslt = Utils.RunLinuxCmd("sudo chmod 777 -R " + Utils.QuoteShellArg(currentDir));
+                // split the command. The install path is handed to the user running the program, so
+                // it can write the Temp folder below without being opened to every user.
+                strRslt = Utils.RunLinuxCmd("sudo chown -R \"$(id -u)\" " + Utils.QuoteShellArg(currentDir));
 
                 logger.Debug("Install WebDav Start.");
 
@@ -223,7 +230,8 @@ namespace FtpWebdavUtility.Common
                 strRslt = Utils.RunLinuxCmd("sudo cp " + Utils.QuoteShellArg(templateDir + "/config.yaml") + " /data/webdav-app/");
 
                 //create systemd start file
-                string systemd_text = "Description=WebDAV server\n" +
+                string systemd_text = "[Unit]\n" +
+                                  "Description=WebDAV server\n" +
                                   "After=network.target\n" +
                                   "[Service]\n" +
                                   "Type =simple\n" +
@@ -255,8 +263,9 @@ namespace FtpWebdavUtility.Common
             finally
             {
                 logger.Info("Install WebDav finish.");
-                // Runs in finally, so the completion message shows even when installation threw.
-                FtpWebdavUtility.Tools.ShowMessageHelper.ShowMessage("提示", "安装完成");
+                // The completion message shows only when installation did not throw.
+                if (string.IsNullOrEmpty(errMsg))
+                    FtpWebdavUtility.Tools.ShowMessageHelper.ShowMessage("提示", "安装完成");
             }
 
             return errMsg;
@@ -336,6 +345,7 @@ namespace FtpWebdavUtility.Common
 
 
                         ftpServerHost = null;
+                        serviceProvider?.Dispose();
                         serviceProvider = null;
                         services = null;
 
@@ -350,6 +360,9 @@ namespace FtpWebdavUtility.Common
                         throw new Exception("服务正在运行中");
                     }
 
+                    // A host left by an earlier start, stopped or failed, is released before a new one
+                    // is built.
+                    serviceProvider?.Dispose();
                     services = new ServiceCollection();
                     services.Configure<DotNetFileSystemOptions>(opt => opt.RootPath = ServiceSettings.FolderPath);
 
@@ -373,12 +386,17 @@ namespace FtpWebdavUtility.Common
                             .Port = ServiceSettings.PortNo);
 
                     // The provider is kept in a static field instead of disposed, so the host it
-                    // owns stays alive until the next restart.
+                    // owns stays alive until the next start or restart disposes it.
                     serviceProvider = services.BuildServiceProvider();
                     ftpServerHost = serviceProvider.GetRequiredService<IFtpServerHost>();
                     await ftpServerHost.StartAsync(CancellationToken.None);
-                    // Set only after StartAsync succeeds; if StartAsync throws, the new host stays
-                    // in ftpServerHost with _isRunning false, so a later start replaces it.
+                    if (!serviceProvider.GetRequiredService<IFtpServer>().Ready)
+                    {
+                        throw new Exception("服务启动失败");
+                    }
+                    // Set only after the listener is ready; if StartAsync throws or the listener could
+                    // not bind (e.g. the port is in use), the new host stays in ftpServerHost with
+                    // _isRunning false, so a later start replaces it.
                     _isRunning = true;
                 }
                 catch (Exception ex)
@@ -416,6 +434,7 @@ namespace FtpWebdavUtility.Common
 
 
                         ftpServerHost = null;
+                        serviceProvider?.Dispose();
                         serviceProvider = null;
                         services = null;
 
@@ -428,6 +447,9 @@ namespace FtpWebdavUtility.Common
                         throw new Exception("服务正在运行中");
                     }
 
+                    // A host left by an earlier start, stopped or failed, is released before a new one
+                    // is built.
+                    serviceProvider?.Dispose();
                     services = new ServiceCollection();
                     services.Configure<DotNetFileSystemOptions>(opt => opt.RootPath = ServiceSettings.FolderPath);
 
@@ -450,6 +472,10 @@ namespace FtpWebdavUtility.Common
                     serviceProvider = services.BuildServiceProvider();
                     ftpServerHost = serviceProvider.GetRequiredService<IFtpServerHost>();
                     await ftpServerHost.StartAsync(CancellationToken.None);
+                    if (!serviceProvider.GetRequiredService<IFtpServer>().Ready)
+                    {
+                        throw new Exception("服务启动失败");
+                    }
                     _isRunning = true;
                 }
                 catch (Exception ex)
@@ -482,7 +508,8 @@ namespace FtpWebdavUtility.Common
                 // status stays "Unknown".
                 if (ServiceSettings.InstallType == 0)
                 {
-                    bashCommand = "sudo systemctl status vsftpd";
+                    // The FTP type runs the embedded server, so its in-process state is reported.
+                    return (errMsg, ftpServerHost != null && _isRunning ? "Running" : "Stopped");
                 }
                 else if (ServiceSettings.InstallType == 1)
                 {

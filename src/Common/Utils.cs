@@ -83,7 +83,7 @@ namespace FtpWebdavUtility.Common
                 }else if (strRslt.Contains("mips64"))
                 {
                     cpuType = "mips";
-                }else if (strRslt.Contains("i386") || strRslt.Contains("i486"))
+                }else if (strRslt.Contains("i386") || strRslt.Contains("i486") || strRslt.Contains("i686"))
                 {
                     cpuType = "x86";
                 }

@@ -42,8 +42,7 @@ public class AppSettings
 public static class SettingsManagement
 {
     /// <summary>
-    /// Any failure to create or write the file is swallowed, so the caller cannot tell whether the
-    /// save succeeded.
+    /// A failure to create or write the file is thrown to the caller, which reports it.
     /// </summary>
     public static void SaveAppSettings(AppSettings settings, string filename)
     {
@@ -54,10 +53,6 @@ public static class SettingsManagement
             XmlSerializer serializer = new XmlSerializer(typeof(AppSettings));
             stream = new FileStream(filename, FileMode.Create);
             serializer.Serialize(stream, settings);
-        }
-        catch
-        {
-            return;
         }
         finally
         {
