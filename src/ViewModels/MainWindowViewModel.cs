@@ -31,7 +31,7 @@ public class MainWindowViewModel : ViewModelBase
     private bool _isCheckedForStartButton = false;
     private bool _isEnabledForStartButton = true;
     private bool _isCheckedForPauseButton = false;
-    private bool _isEnabledForPausetButton = true;
+    private bool _isEnabledForPauseButton = true;
 
     private bool _isCheckedForRestartButton = false;
     private bool _isEnabledForRestartButton = true;
@@ -95,8 +95,8 @@ public class MainWindowViewModel : ViewModelBase
 
     public bool IsEnabledForPauseButton
     {
-        get => _isEnabledForPausetButton;
-        set => this.RaiseAndSetIfChanged(ref _isEnabledForPausetButton, value);
+        get => _isEnabledForPauseButton;
+        set => this.RaiseAndSetIfChanged(ref _isEnabledForPauseButton, value);
     }
 
     public bool IsEnabledForRestartButton
@@ -281,7 +281,7 @@ public class MainWindowViewModel : ViewModelBase
     /// executable. The address is only overwritten when an item is selected, so -1 keeps the
     /// previously saved address.
     /// </summary>
-    public void SavaAppSettings()
+    public void SaveAppSettings()
     {
         _appSettings.InstallType = Main.InstallType;
         _appSettings.FolderPath = Main.FolderPath;
@@ -434,10 +434,10 @@ public class MainWindowViewModel : ViewModelBase
             switch (Main.InstallType)
             {
                 case 0:
-                    SavaAppSettings();
+                    SaveAppSettings();
                     break;
                 case 1:
-                    SavaAppSettings();
+                    SaveAppSettings();
                     break;
             }
         }
