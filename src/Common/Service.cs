@@ -1,19 +1,13 @@
-using Avalonia.Media.TextFormatting.Unicode;
-using FluentAvalonia.UI.Controls;
 using FtpWebdavUtility.Models;
 using FubarDev.FtpServer;
 using FubarDev.FtpServer.AccountManagement;
 using FubarDev.FtpServer.FileSystem.DotNet;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using NLog;
 using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using static System.Collections.Specialized.BitVector32;
-using System.Diagnostics;
 
 namespace FtpWebdavUtility.Common
 {
@@ -45,7 +39,6 @@ namespace FtpWebdavUtility.Common
         public static ServiceCollection services = null;
         public static ServiceProvider serviceProvider = null;
         public static IFtpServerHost ftpServerHost = null;
-        private static FtpServer _ftpServer = null;
 
         /// <summary>
         /// Set true only after StartAsync completes and false only after StopAsync completes; every
@@ -62,7 +55,6 @@ namespace FtpWebdavUtility.Common
         public async static Task<string> InstallFtpService(MainEntity ServiceSettings, AuthenticationEntity AuthSettings)
         {
             string errMsg = string.Empty;
-            string strRslt = string.Empty;
 
             try
             {
@@ -200,12 +192,10 @@ namespace FtpWebdavUtility.Common
                 logger.Info(strRslt);
 
                 //create config.yaml
-                string installer_text = string.Empty;
-
                 // Values are written into the YAML unquoted, so a folder path, user name or
                 // password containing a colon, hash or leading special character changes how the
                 // file parses.
-                installer_text = $"address: {ServiceSettings.IpAddress}\n" +
+                string installer_text = $"address: {ServiceSettings.IpAddress}\n" +
                                 $"port: {ServiceSettings.PortNo}\n" +
                                 (ServiceSettings.IsCheckedAuth ? "auth: true\n" : "auth: false\n") +
                                 (ServiceSettings.WebdavCheck ? "tls: true\n" : "tls: false\n");

@@ -12,7 +12,7 @@ namespace FtpWebdavUtility.Common
     {
         public Task<MemberValidationResult> ValidateUserAsync(string username, string password)
         {
-            var auth = SettingsManagement.GetAppSettings(AppContext.BaseDirectory + $"Settings.xml").AuthenticationModel;
+            var auth = SettingsManagement.GetAppSettings(AppContext.BaseDirectory + "Settings.xml").AuthenticationModel;
             if (auth != null && username == auth.UserName && password == auth.Password)
             {
                 return Task.FromResult(NoPasswordAnonymousMembershipProvider.Authenticated(username));

@@ -1,7 +1,6 @@
 using NLog;
 using System;
 using System.Diagnostics;
-using static System.Collections.Specialized.BitVector32;
 
 namespace FtpWebdavUtility.Common
 {

@@ -45,6 +45,6 @@ public class ShowMessageHelper
         }
 
 
-        var result = await dialog.ShowAsync(true);
+        await dialog.ShowAsync(true);
     }
 }

@@ -196,9 +196,7 @@ public class MainWindowViewModel : ViewModelBase
     /// </summary>
     private async void GetServiceStatus()
     {
-        string status = String.Empty;
-        string info = String.Empty;
-        (status, info) = Service.GetServiceStatus();
+        var (status, info) = Service.GetServiceStatus();
         if (status == string.Empty)
         {
             CurrentStatus = info;
@@ -249,7 +247,7 @@ public class MainWindowViewModel : ViewModelBase
 
     private void GetAppSettings()
     {
-        _appSettings = Models.SettingsManagement.GetAppSettings(AppContext.BaseDirectory + $"Settings.xml");
+        _appSettings = Models.SettingsManagement.GetAppSettings(AppContext.BaseDirectory + "Settings.xml");
         Main.InstallType = _appSettings.InstallType;
         Main.FolderPath = _appSettings.FolderPath;
         Main.IpAddress = _appSettings.IpAddress;
@@ -297,7 +295,7 @@ public class MainWindowViewModel : ViewModelBase
             _appSettings.IpAddress = IpItems[CurrentSelectedIndex].Content.ToString();
         }
 
-        Models.SettingsManagement.SaveAppSettings(_appSettings, AppContext.BaseDirectory + $"Settings.xml");
+        Models.SettingsManagement.SaveAppSettings(_appSettings, AppContext.BaseDirectory + "Settings.xml");
         logger.Info("Save Settings file...");
         ShowMessageHelper.ShowMessage("保存成功", "");
     }
@@ -443,7 +441,7 @@ public class MainWindowViewModel : ViewModelBase
         }
         catch (Exception e)
         {
-            ShowMessageHelper.ShowMessage("报错", e.Message.ToString());
+            ShowMessageHelper.ShowMessage("报错", e.Message);
         }
         finally
         {
