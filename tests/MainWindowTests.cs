@@ -92,6 +92,8 @@ public class MainWindowTests
     public void SignInBox_ClearsAndUnlocksTheFields_ThenRestoresAndLocksThem()
     {
         var vm = new MainWindowViewModel();
+        // With App's main window open, closing this one does not end the app.
+        Ui.MainWindow();
         var window = new MainWindow { DataContext = vm };
         window.Show();
         var box = window.GetVisualDescendants().OfType<CheckBox>().Single(c => (string)c.Content! == "认证");
